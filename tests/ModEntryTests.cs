@@ -107,7 +107,7 @@ namespace TrajectoryPredictor.Tests
 
         /// <summary>
         /// Holds Space, with the given keys, for a number of frames: 18 frames is half a charge.
-        /// Returns the last frame's pixels.
+        /// Returns the last frame's pixels; Charge(0) only reads them.
         /// </summary>
         private static Color[] Charge(int frames, params Keys[] keys)
         {
