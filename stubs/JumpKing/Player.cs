@@ -70,8 +70,7 @@ namespace JumpKing.Player
         /// </summary>
         public void Update(KeyboardState keys)
         {
-            m_body.Update();
-            if (!m_body.IsOnGround()) return;
+            if (!m_body.Update()) return;
 
             m_body.velocity = Vector2.Zero;
             if (m_jump.Update(keys)) return;
@@ -102,7 +101,7 @@ namespace JumpKing.Player
         /// <summary>
         /// True when a flat block lies one pixel below the hitbox; the slope is no ground.
         /// </summary>
-        public bool IsOnGround()
+        private bool IsOnGround()
         {
             var below = GetHitbox();
             below.Y++;
@@ -113,9 +112,9 @@ namespace JumpKing.Player
         /// One frame: moves X then Y through the level's collision check, then, in the air, adds the
         /// wind inside the wind area and gravity up to MAX_FALL. A wall reverses X scaled by BOUNCE,
         /// a floor stops the body on its top, a ceiling stops the rise, and the slope keeps only the
-        /// motion along its surface.
+        /// motion along its surface. Returns whether the body ends the frame on the ground.
         /// </summary>
-        public void Update()
+        public bool Update()
         {
             position.X += velocity.X;
             if (LevelManager.CheckCollision(GetHitbox(), out _, m_info))
@@ -148,9 +147,10 @@ namespace JumpKing.Player
             }
 
             bool inWind = m_info.wind;
-            if (IsOnGround()) return;
+            if (IsOnGround()) return true;
             if (inWind) velocity.X += WindManager.CurrentVelocity;
             velocity.Y = Math.Min(velocity.Y + PlayerValues.GRAVITY, PlayerValues.MAX_FALL);
+            return false;
         }
 
         /// <summary>
