@@ -203,15 +203,15 @@ namespace TrajectoryPredictor
                 if (game == null || player == null) return;
 
                 var body = Traverse.Create(player).Field("m_body").GetValue<BodyComp>();
-                float chargeTime = GetChargePercent();
+                float chargePercent = GetChargePercent();
                 // A charge at or below 1% counts as not charging; this also covers the case where
                 // no jump state exists yet.
-                if (body == null || chargeTime <= 0.01f) return;
+                if (body == null || chargePercent <= 0.01f) return;
 
                 float facingDirection = GetInputDirection();
 
                 Vector2 position = body.position;
-                Vector2 velocity = EstimateLaunchVelocity(chargeTime, facingDirection);
+                Vector2 velocity = EstimateLaunchVelocity(chargePercent, facingDirection);
 
                 EnsurePixel(game.GraphicsDevice);
                 var spriteBatch = Traverse.Create(game).Field("spriteBatch").GetValue<SpriteBatch>();
