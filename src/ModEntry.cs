@@ -433,13 +433,13 @@ namespace TrajectoryPredictor
         {
             // Converts both ends to screen space, then draws the pixel stretched to the segment
             // length and rotated to its angle. Segments shorter than 0.01 are skipped.
-            Vector2 sa = Camera.TransformVector2(a);
-            Vector2 sb2 = Camera.TransformVector2(b);
-            float dist = (sb2 - sa).Length();
+            Vector2 screenA = Camera.TransformVector2(a);
+            Vector2 screenB = Camera.TransformVector2(b);
+            float dist = (screenB - screenA).Length();
             if (dist < 0.01f) return;
 
-            float angle = (float)Math.Atan2(sb2.Y - sa.Y, sb2.X - sa.X);
-            sb.Draw(_pixel, sa, null, color, angle, Vector2.Zero,
+            float angle = (float)Math.Atan2(screenB.Y - screenA.Y, screenB.X - screenA.X);
+            sb.Draw(_pixel, screenA, null, color, angle, Vector2.Zero,
                     new Vector2(dist, thickness),
                     SpriteEffects.None, 0f);
         }
