@@ -34,7 +34,7 @@ namespace TrajectoryPredictor
         /// Key states from the previous update; a hotkey fires only on the frame its key goes from
         /// up to down, so holding it acts once.
         /// </summary>
-        private static bool _f2WasDown, _f3WasDown, _f4WasDown, _f5WasDown;
+        private static bool _f2WasDown, _f3WasDown, _f4WasDown;
         /// <summary>
         /// Starts in Formula, so the arc shows without any key press; OnGameDraw sets it to Off
         /// when an exception escapes.
